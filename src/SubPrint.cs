@@ -92,7 +92,7 @@ namespace SubPrint
                 await CertificateManager.CheckAndUpdateCertificateAsync();
 
                 //read in xml file downloaded from website, that website will have new EXE and new XML file
-                string webServiceUpdateUrl = "https://app.vendor.example/updates/subprint/";
+                string webServiceUpdateUrl = Properties.Settings.Default.updateUrl;
                 string updateUrl = webServiceUpdateUrl + "latestSubPrint.xml";
                 string updateFolder = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\SubPrint\\";
                 Directory.CreateDirectory(updateFolder);
@@ -321,6 +321,7 @@ namespace SubPrint
             startListening(null, null);
 
             // Check for updates
+            Settings.applyProxy();
             CheckForUpdates();
 
             sessionSwitchHandler = new SessionSwitchEventHandler(SystemEvents_SessionSwitch);

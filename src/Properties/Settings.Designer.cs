@@ -132,5 +132,14 @@ namespace SubPrint.Properties {
                 this["firstTimeOnVersion"] = value;
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://app.vendor.example/updates/subprint/")]
+        public string updateUrl {
+            get {
+                return ((string)(this["updateUrl"]));
+            }
+        }
     }
 }
