@@ -111,7 +111,7 @@ namespace SubPrint.Tests
         {
             DateTime posted = DateTime.Now;
             Assert.StartsWith("HTTP/1.1 200", post(port, label, "127.0.0.1", tls));
-            waitFor(() => new DirectoryInfo(home + "/PDF").GetFiles("*.pdf").Any(printed => printed.LastWriteTime >= posted
+            waitFor(() => Directory.Exists(home + "/PDF") && new DirectoryInfo(home + "/PDF").GetFiles("*.pdf").Any(printed => printed.LastWriteTime >= posted
                 && Regex.Matches(File.ReadAllText(printed.FullName), "/Type ?/Page\\b").Count == 2));
         }
 
