@@ -59,7 +59,7 @@ namespace SubPrint
                 }
                 if (!File.Exists(logName))
                 {
-                    File.Create(logName);
+                    File.Create(logName).Dispose();
                 }
                 StartUpManager.AddRootCA();
                 Application.Exit();
@@ -128,9 +128,11 @@ namespace SubPrint
                     }
                 }
 
-                WebClient webClient = new WebClient();
-                Uri url = new Uri(updateUrl);
-                await webClient.DownloadFileTaskAsync(url, localPath);
+                using (WebClient webClient = new WebClient())
+                {
+                    Uri url = new Uri(updateUrl);
+                    await webClient.DownloadFileTaskAsync(url, localPath);
+                }
 
                 string currentVersion = "";
                 string newEXEPath = "";
@@ -230,8 +232,10 @@ namespace SubPrint
                                     {
                                         Uri url2 = new Uri(webServiceUpdateUrl + newEXEPath);
 
-                                        WebClient webClient2 = new WebClient();
-                                        await webClient2.DownloadFileTaskAsync(url2, localNewExeFilePath);
+                                        using (WebClient webClient2 = new WebClient())
+                                        {
+                                            await webClient2.DownloadFileTaskAsync(url2, localNewExeFilePath);
+                                        }
 
                                         ProcessStartInfo info = new ProcessStartInfo();
                                         info.FileName = localNewExeFilePath;
