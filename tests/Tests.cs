@@ -87,7 +87,7 @@ namespace SubPrint.Tests
         public ProgramTests()
         {
             process = start("");
-            waitFor(() => answers(45192));
+            waitFor(() => answers(45192) && answers(45193));
         }
 
         public void Dispose()
