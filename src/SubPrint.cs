@@ -9,7 +9,6 @@ using System.Xml;
 using System.Net;
 using System.IO;
 using Microsoft.Win32;
-using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using System.Configuration;
 using PdfiumViewer;
@@ -74,9 +73,6 @@ namespace SubPrint
                 return;
             }
 
-            var guidAttr = (GuidAttribute)Assembly.GetExecutingAssembly()
-                     .GetCustomAttributes(typeof(GuidAttribute), true)[0];
-            
             // Create application
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
