@@ -130,7 +130,7 @@ namespace SubPrint
                     await webClient.DownloadFileTaskAsync(url, localPath);
                 }
 
-                string currentVersion = "";
+                string latestVersion = "";
                 string newEXEPath = "";
                 string new64EXEPath = "";
                 string xmlString = System.IO.File.ReadAllText(localPath);
@@ -147,7 +147,7 @@ namespace SubPrint
                         {
                             try
                             {
-                                currentVersion = versionNodes[i].Attributes["version"].Value;
+                                latestVersion = versionNodes[i].Attributes["version"].Value;
                                 XmlNodeList versionInstallers = doc.GetElementsByTagName("installer");
 
                                 if (versionInstallers != null)
@@ -176,9 +176,9 @@ namespace SubPrint
                         newEXEPath = new64EXEPath;
                     }
 
-                    if (currentVersion != null && currentVersion != "" && newEXEPath != null && newEXEPath != "")
+                    if (latestVersion != null && latestVersion != "" && newEXEPath != null && newEXEPath != "")
                     {
-                        string[] newVersion = currentVersion.Split('.');
+                        string[] newVersion = latestVersion.Split('.');
                         if (newVersion != null && newVersion.Length == 4)
                         {
                             System.Version myVersion = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
@@ -219,7 +219,7 @@ namespace SubPrint
 
                             if (mustUpgrade)
                             {
-                                if (MessageBox.Show("A new version of SubPrint is available (" + currentVersion + "). " +
+                                if (MessageBox.Show("A new version of SubPrint is available (" + latestVersion + "). " +
                 "Your current version is (" + myVersion + "). Would you like to download and update now? (Note: Starting the " +
                 "installation will close SubPrint until complete.)", "Update Available", System.Windows.Forms.MessageBoxButtons.YesNo) == DialogResult.Yes)
                                 {
