@@ -393,9 +393,9 @@ namespace SubPrint
             if (logCount > 1000)
             {
                 logCount = 0;
-                FileInfo fi2 = new FileInfo(logName);
+                FileInfo logFile = new FileInfo(logName);
 
-                if (fi2.Length > 5000000)
+                if (logFile.Length > 5000000)
                 {
                     Trace.Close();
                     Trace.Listeners.Clear();
